@@ -86,7 +86,7 @@ namespace egFtp {
         }
         private static string _fixLocalDirectoryPath(string path) {
             string lResult = path;
-            if (!lResult.EndsWith(@"\"))
+            if (!lResult.EndsWith(@"\") && !lResult.EndsWith("/"))
                 lResult += @"\";
             return lResult;
         }

@@ -87,6 +87,22 @@ namespace egFtp.Tests {
             Assert.Single(Directory.GetDirectories(Path.Combine(_servers.Iis.Root, "inc")));
         }
 
+        [Fact]
+        public void DownloadNewFilesMirrorsTreeOnce() {
+            _writeRemote(_servers.Iis, "down/a.txt", DateTime.UtcNow.AddHours(-2));
+            _writeRemote(_servers.Iis, "down/sub/Привет мир.txt", DateTime.UtcNow.AddHours(-1));
+            egFtp lFtp = _connect(_servers.Iis.Host, false);
+            lFtp.DownloadNewFiles("/down", _localDirectory);
+            Assert.Equal("down/a.txt", File.ReadAllText(Path.Combine(_localDirectory, "down/a.txt")));
+            Assert.Equal("down/sub/Привет мир.txt", File.ReadAllText(Path.Combine(_localDirectory, "down/sub/Привет мир.txt")));
+            Assert.True(File.Exists(Path.Combine(_localDirectory, "_egFtp.txt")));
+
+            _log.Clear();
+            lFtp.DownloadNewFiles("/down", _localDirectory);
+            Assert.Contains("New files: 0", _log);
+            Assert.DoesNotContain(_log, l => l.StartsWith("Download file: "));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
