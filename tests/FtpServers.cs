@@ -22,10 +22,11 @@ namespace egFtp.Tests {
             Port = ((IPEndPoint)lListener.LocalEndpoint).Port;
             lListener.Stop();
             string lDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(lDirectory, "stubs", "ftp_server.py")))
+            string lScript;
+            while (!File.Exists(lScript = Path.Combine(lDirectory, "stubs", "ftp_server.py")))
                 lDirectory = Path.GetDirectoryName(lDirectory.TrimEnd('/'));
             ProcessStartInfo lStartInfo = new ProcessStartInfo("/usr/bin/python3",
-                string.Format("\"{0}\" \"{1}\" {2}{3}", Path.Combine(lDirectory, "stubs", "ftp_server.py"), Root, Port, unixListing ? " --unix" : ""));
+                string.Format("\"{0}\" \"{1}\" {2}{3}", lScript, Root, Port, unixListing ? " --unix" : ""));
             lStartInfo.UseShellExecute = false;
             lStartInfo.RedirectStandardError = true;
             _process = Process.Start(lStartInfo);
