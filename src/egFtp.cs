@@ -92,10 +92,9 @@ namespace egFtp {
         }
         private string _createFileFtpPath(string ftpDirectoryPath, string localDirectoryPath, string localFilePath) {
             string lResult = _createDirectoryFtpPath(ftpDirectoryPath);
-            // Replace removes localDirectoryPath wherever it occurs and matches exactly, so it
-            // must be given in the same full form and case that GetFullPath returns. For example,
-            // "C:\data" and "C:\data\sub\a.txt" give "sub/a.txt".
-            string lFileName = Path.GetFullPath(localFilePath).Replace(localDirectoryPath, "").Replace(@"\", "/").Replace(@"//", "/");
+            // Both paths are taken in full form, so a relative localDirectoryPath is removed too.
+            // For example, "C:\data" and "C:\data\sub\a.txt" give "sub/a.txt".
+            string lFileName = Path.GetFullPath(localFilePath).Replace(Path.GetFullPath(localDirectoryPath), "").Replace(@"\", "/").Replace(@"//", "/");
             if (lFileName.StartsWith("/"))
                 lFileName = lFileName.Substring(1, lFileName.Length - 1);
             lResult += lFileName;
@@ -127,7 +126,7 @@ namespace egFtp {
             string lpath = lUri.AbsolutePath;
             // Only the path part is encoded, so the scheme and host keep their ':' and '/'. For
             // example, "a b" is encoded as "a+b" and then turned back into "a b".
-            string lResult = url.Replace(lpath, HttpUtility.UrlEncode(lpath));
+            string lResult = lUri.Root + "/" + HttpUtility.UrlEncode(lpath);
             lResult = lResult.Replace("+", " "); // It is character for white space, and must be replaced visaversa
             return lResult;
         }
@@ -181,11 +180,10 @@ namespace egFtp {
                 // response arrived.
                 if (lFtpWebResponse.StatusCode != FtpStatusCode.PathnameCreated)
                     throw new Exception(string.Format("Error, StatusCode: {0}, FtpDirectoryPath: {1}", lFtpWebResponse.StatusCode.ToString(), ftpDirectoryPath));
-            } catch (WebException ex) {
+            } catch (WebException ex) when (ex.Response != null) {
                 FtpWebResponse lFtpWebResponse = (FtpWebResponse)ex.Response;
                 // A 550 reply is taken to mean the directory exists. Any other status is rethrown.
-                // A WebException that has no response, such as a timeout, fails here on the null
-                // response instead.
+                // A WebException that has no response, such as a timeout, propagates as it is.
                 if (lFtpWebResponse.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable) {
                     // Directory already exist
                     lFtpWebResponse.Close();
@@ -232,8 +230,12 @@ namespace egFtp {
             Log(string.Format("Upload file: {0} > {1}", localFilePath, ftpFilePath));
             FileInfo lFileInfo = new FileInfo(localFilePath);
             FileStream lFileStream = File.OpenRead(localFilePath);
-            FtpStatusCode lStatusCode = _uploadFile(ftpFilePath, lFileStream);
-            lFileStream.Close();
+            FtpStatusCode lStatusCode;
+            try {
+                lStatusCode = _uploadFile(ftpFilePath, lFileStream);
+            } finally {
+                lFileStream.Close();
+            }
             if (lStatusCode != FtpStatusCode.ClosingData)
                 throw new Exception(string.Format("Error, StatusCode: {0}, LocalFilePath: {1}", lStatusCode.ToString(), localFilePath));
         }
@@ -298,13 +300,16 @@ namespace egFtp {
             FtpWebRequest lFtpWebRequest = _createRequest(ftpFilePath);
             lFtpWebRequest.Method = WebRequestMethods.Ftp.GetDateTimestamp;
             FtpWebResponse lFtpWebResponse = (FtpWebResponse)lFtpWebRequest.GetResponse();
-            return lFtpWebResponse.LastModified;
+            DateTime lResult = lFtpWebResponse.LastModified;
+            lFtpWebResponse.Close();
+            return lResult;
         }
         private void _deleteFile(string ftpFilePath) {
             FtpWebRequest lFtpWebRequest = _createRequest(_fixFtpFilePath(ftpFilePath));
             lFtpWebRequest.Method = WebRequestMethods.Ftp.DeleteFile;
             FtpWebResponse lFtpWebResponse = (FtpWebResponse)lFtpWebRequest.GetResponse();
             FtpStatusCode lStatusCode = lFtpWebResponse.StatusCode;
+            lFtpWebResponse.Close();
             if (lStatusCode != FtpStatusCode.FileActionOK)
                 throw new Exception(string.Format("Error, StatusCode: {0}, FtpFilePath: {1}", lStatusCode.ToString(), ftpFilePath));
         }
@@ -353,15 +358,14 @@ namespace egFtp {
                     throw new Exception("String was not recognized as a valid DateTime: " + lString);
                 }
                 lResult.Directory = false;
-                // Convert.ToInt32 throws on files larger than Int32.MaxValue bytes.
-                lResult.Size = Convert.ToInt32(lm2.Groups[2].Value);
+                lResult.Size = Convert.ToInt64(lm2.Groups[2].Value);
                 lResult.Name = lm2.Groups[3].Value;
             } else if (l3.Success) {
                 lm3 = l3;
                 lFileType = lm3.Groups[1].Value.ToLower();
 
                 lResult.Directory = lFileType.StartsWith("d");
-                lResult.Size = Convert.ToInt32(lm3.Groups[2].Value);
+                lResult.Size = Convert.ToInt64(lm3.Groups[2].Value);
                 lString = lm3.Groups[3].Value;
                 if (lString.Contains(":")) {
                     lDateTimeFormat = lDateTimeFormatDayTime;
@@ -632,7 +636,7 @@ namespace egFtp {
             public string Path;
             public string Name;
             public bool Directory;
-            public int Size;
+            public long Size;
             public DateTime Date;
             public bool File {
                 get {

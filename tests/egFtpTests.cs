@@ -30,10 +30,13 @@ namespace egFtp.Tests {
             File.WriteAllText(lPath, content);
             return lPath;
         }
-        private string _writeRemote(FtpServer server, string relativePath, DateTime lastWriteUtc) {
+        private string _writeRemote(FtpServer server, string relativePath, DateTime lastWriteUtc, long length = 0) {
             string lPath = Path.Combine(server.Root, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(lPath));
             File.WriteAllText(lPath, relativePath);
+            if (length > 0)
+                using (FileStream lStream = File.OpenWrite(lPath))
+                    lStream.SetLength(length);
             File.SetLastWriteTimeUtc(lPath, lastWriteUtc);
             return lPath;
         }
@@ -51,7 +54,8 @@ namespace egFtp.Tests {
             _writeLocal("a.txt", "a");
             _writeLocal("sub/b.txt", "b");
             _writeLocal("sub/c.dat", "c");
-            _connect("ftp://" + _servers.Iis.Host, false).UploadFiles("many", _localDirectory, "*.txt", SearchOption.AllDirectories);
+            Directory.SetCurrentDirectory(Path.GetDirectoryName(_localDirectory));
+            _connect("ftp://" + _servers.Iis.Host, false).UploadFiles("many", Path.GetFileName(_localDirectory), "*.txt", SearchOption.AllDirectories);
             string lRemote = Path.Combine(_servers.Iis.Root, "many");
             Assert.Equal("a", File.ReadAllText(Path.Combine(lRemote, "a.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(lRemote, "sub/b.txt")));
@@ -108,7 +112,7 @@ namespace egFtp.Tests {
         [InlineData(true)]
         public void FtpDeleteOldFilesDeletesOlderThanCutoff(bool unixListing) {
             FtpServer lServer = unixListing ? _servers.Unix : _servers.Iis;
-            string lOld = _writeRemote(lServer, "old/old.txt", DateTime.UtcNow.AddDays(-10));
+            string lOld = _writeRemote(lServer, "old/old.txt", DateTime.UtcNow.AddDays(-10), 3L << 30);
             string lYearOld = _writeRemote(lServer, "old/year.txt", DateTime.UtcNow.AddDays(-400));
             string lNew = _writeRemote(lServer, "old/new.txt", DateTime.UtcNow.AddDays(-1));
             string lSubOld = _writeRemote(lServer, "old/sub/old.txt", DateTime.UtcNow.AddDays(-10));
@@ -124,6 +128,10 @@ namespace egFtp.Tests {
             Assert.False(File.Exists(lSubOld));
             Assert.True(File.Exists(lNew));
             Assert.Contains("List directory: /old/sub", _log);
+
+            string lRootOld = _writeRemote(lServer, "root-old.txt", DateTime.UtcNow.AddDays(-10));
+            lFtp.FtpDeleteOldFiles("/", DateTime.UtcNow.AddDays(-5), false);
+            Assert.False(File.Exists(lRootOld));
         }
 
         [Fact]
