@@ -160,10 +160,8 @@ namespace egFtp {
             // level per call.
             List<string> lFolders = new List<string>(lpath.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
             string ldirectory = "";
-            string lfullPath;
             foreach (string lFolder in lFolders) {
                 ldirectory += "/" + lFolder;
-                lfullPath = lHost + ldirectory;
                 _makeDirectorySingle(lHost + ldirectory);
             }
         }
@@ -228,7 +226,6 @@ namespace egFtp {
 
         private void _uploadFile(string ftpFilePath, string localFilePath) {
             Log(string.Format("Upload file: {0} > {1}", localFilePath, ftpFilePath));
-            FileInfo lFileInfo = new FileInfo(localFilePath);
             FileStream lFileStream = File.OpenRead(localFilePath);
             FtpStatusCode lStatusCode;
             try {
@@ -269,7 +266,6 @@ namespace egFtp {
         }
         private void _downloadFile(string ftpFilePath, string localFilePath) {
             Log(string.Format("Download file: {0} > {1}", ftpFilePath, localFilePath));
-            FileInfo lFileInfo = new FileInfo(localFilePath);
             FileStream lFileStream = File.Create(localFilePath);
             try {
                 Stream lData = lFileStream;
@@ -331,47 +327,39 @@ namespace egFtp {
             // example: 12-02-13  06:59PM
 
             Match l1 = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+<DIR>\s+(.+)$");
-            Match lm1;
 
             Match l2 = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+([\d]+)\s+(.+)$");
-            Match lm2;
 
             // The Unix pattern only matches lines whose owner and group are both literally "ftp".
             // Other servers' Unix listings are rejected further down.
             Match l3 = Regex.Match(response, @"^(.+\sftp\sftp)\s+([\d]+)\s+(.+\s\d{2}\s+.+\d{2})\s+(.+)$");
-            Match lm3;
             string lString;
-            string lDateTimeFormat;
             string lFileType;
 
             if (l1.Success) {
-                lm1 = l1;
-                lResult.Date = DateTime.ParseExact(lm1.Groups[1].Value, lDateTimeFormatCustom, lInvariantCulture);
+                lResult.Date = DateTime.ParseExact(l1.Groups[1].Value, lDateTimeFormatCustom, lInvariantCulture);
                 lResult.Directory = true;
-                lResult.Name = lm1.Groups[2].Value;
+                lResult.Name = l1.Groups[2].Value;
             } else if (l2.Success) {
-                lm2 = l2;
-                lString = lm2.Groups[1].Value;
+                lString = l2.Groups[1].Value;
                 try {
                     lResult.Date = DateTime.ParseExact(lString, lDateTimeFormatCustom, lInvariantCulture);
                 } catch {
                     throw new Exception("String was not recognized as a valid DateTime: " + lString);
                 }
                 lResult.Directory = false;
-                lResult.Size = Convert.ToInt64(lm2.Groups[2].Value);
-                lResult.Name = lm2.Groups[3].Value;
+                lResult.Size = Convert.ToInt64(l2.Groups[2].Value);
+                lResult.Name = l2.Groups[3].Value;
             } else if (l3.Success) {
-                lm3 = l3;
-                lFileType = lm3.Groups[1].Value.ToLower();
+                lFileType = l3.Groups[1].Value.ToLower();
 
                 lResult.Directory = lFileType.StartsWith("d");
-                lResult.Size = Convert.ToInt64(lm3.Groups[2].Value);
-                lString = lm3.Groups[3].Value;
+                lResult.Size = Convert.ToInt64(l3.Groups[2].Value);
+                lString = l3.Groups[3].Value;
                 if (lString.Contains(":")) {
-                    lDateTimeFormat = lDateTimeFormatDayTime;
                     DateTime lParsedDate;
                     try {
-                        lParsedDate = DateTime.ParseExact(lString, lDateTimeFormat, lInvariantCulture);
+                        lParsedDate = DateTime.ParseExact(lString, lDateTimeFormatDayTime, lInvariantCulture);
                     } catch {
                         throw new Exception("String was not recognized as a valid DateTime: " + lString);
                     }
@@ -386,14 +374,13 @@ namespace egFtp {
                     }
                     lResult.Date = new DateTime(lYear, lParsedDate.Month, lParsedDate.Day, lParsedDate.Hour, lParsedDate.Minute, lParsedDate.Second);
                 } else {
-                    lDateTimeFormat = lDateTimeFormatDayYear;
                     try {
-                        lResult.Date = DateTime.ParseExact(lString, lDateTimeFormat, lInvariantCulture);
+                        lResult.Date = DateTime.ParseExact(lString, lDateTimeFormatDayYear, lInvariantCulture);
                     } catch {
                         throw new Exception("String was not recognized as a valid DateTime: " + lString);
                     }
                 }
-                lResult.Name = lm3.Groups[4].Value;
+                lResult.Name = l3.Groups[4].Value;
             } else {
                 throw new Exception("Uknown format of ListDirectoryDetails: " + response);
             }
@@ -407,7 +394,7 @@ namespace egFtp {
                 if (response.Contains("\r\n")) {
                     // Splitting on both '\r' and '\n' while dropping empty entries yields one
                     // string per listing line.
-                    List<string> lListDirectoryDetails = new List<string>(response.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries)).ToList();
+                    List<string> lListDirectoryDetails = new List<string>(response.Split("\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries));
                     // A single unparseable line makes the whole listing throw.
                     lResult = lListDirectoryDetails.ConvertAll(_string2FtpListItem);
                 } else
@@ -523,21 +510,19 @@ namespace egFtp {
             List<string> lAllLocalFiles = System.IO.Directory.EnumerateFiles(localDirectoryPath, localPathSearchPattern, localSearchOption).ToList();
             List<string> lUpdatedLocalFiles = new List<string>();
             foreach (string lFile in lAllLocalFiles) {
-                string lFilePath = lFile;
-                DateTime lLastFileUpdateDateUtc = _getLocalFileLastUpdateDateUtc(lFilePath);
+                DateTime lLastFileUpdateDateUtc = _getLocalFileLastUpdateDateUtc(lFile);
                 if (lLastFileUpdateDateUtc > lLocalLastUpdateDateFtp) {
                     if (lLastFileUpdateDateUtc > lMostRecentFilesUpdateDate)
                         lMostRecentFilesUpdateDate = lLastFileUpdateDateUtc;
 
-                    lUpdatedLocalFiles.Add(lFilePath);
+                    lUpdatedLocalFiles.Add(lFile);
                 }
             }
             Log("New files: " + lUpdatedLocalFiles.Count);
 
             Log("Full copy");
             foreach (string lFile in lUpdatedLocalFiles) {
-                string lFilePath = lFile;
-                _uploadFile(_createFileFtpPath(ftpFullCopyDirectoryPath, localDirectoryPath, lFilePath), lFilePath);
+                _uploadFile(_createFileFtpPath(ftpFullCopyDirectoryPath, localDirectoryPath, lFile), lFile);
             }
 
             Log("Incremental copy");
@@ -545,8 +530,7 @@ namespace egFtp {
             // With no new files it is never created.
             string lIncrementalDirectoryPath = string.Format("{0}{1}/", _fixFtpDirectoryPath(ftpIncrementalDirectoryPath), lMostRecentFilesUpdateDate.ToString("yyyyMMdd_HHmmss"));
             foreach (string lFile in lUpdatedLocalFiles) {
-                string lFilePath = lFile;
-                _uploadFile(_createFileFtpPath(lIncrementalDirectoryPath, localDirectoryPath, lFilePath), lFilePath);
+                _uploadFile(_createFileFtpPath(lIncrementalDirectoryPath, localDirectoryPath, lFile), lFile);
             }
 
             // The marker is only advanced after both copies finish. A failure mid-run leaves the
@@ -569,7 +553,6 @@ namespace egFtp {
             return lResult;
         }
         private void _setLocalDirectoryLastUpdateDate(string localDirectoryPath, DateTime lastUpdate) {
-            DateTime lResult = DateTime.MinValue;
             string lFile = string.Format(@"{0}\{1}", localDirectoryPath, _egFtpInfoFileName);
             StreamWriter lLogFile = File.CreateText(lFile);
             lLogFile.WriteLine(lastUpdate.ToBinary().ToString());
