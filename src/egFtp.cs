@@ -326,36 +326,36 @@ namespace egFtp {
             CultureInfo lInvariantCulture = System.Globalization.CultureInfo.InvariantCulture;
             // example: 12-02-13  06:59PM
 
-            Match l1 = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+<DIR>\s+(.+)$");
+            Match lIisDirectoryMatch = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+<DIR>\s+(.+)$");
 
-            Match l2 = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+([\d]+)\s+(.+)$");
+            Match lIisFileMatch = Regex.Match(response, @"^(\d{2}-\d{2}-\d{2}\s{2}\d{2}:\d{2}[AP][M])\s+([\d]+)\s+(.+)$");
 
             // The Unix pattern only matches lines whose owner and group are both literally "ftp".
             // Other servers' Unix listings are rejected further down.
-            Match l3 = Regex.Match(response, @"^(.+\sftp\sftp)\s+([\d]+)\s+(.+\s\d{2}\s+.+\d{2})\s+(.+)$");
+            Match lUnixMatch = Regex.Match(response, @"^(.+\sftp\sftp)\s+([\d]+)\s+(.+\s\d{2}\s+.+\d{2})\s+(.+)$");
             string lString;
             string lFileType;
 
-            if (l1.Success) {
-                lResult.Date = DateTime.ParseExact(l1.Groups[1].Value, lDateTimeFormatCustom, lInvariantCulture);
+            if (lIisDirectoryMatch.Success) {
+                lResult.Date = DateTime.ParseExact(lIisDirectoryMatch.Groups[1].Value, lDateTimeFormatCustom, lInvariantCulture);
                 lResult.Directory = true;
-                lResult.Name = l1.Groups[2].Value;
-            } else if (l2.Success) {
-                lString = l2.Groups[1].Value;
+                lResult.Name = lIisDirectoryMatch.Groups[2].Value;
+            } else if (lIisFileMatch.Success) {
+                lString = lIisFileMatch.Groups[1].Value;
                 try {
                     lResult.Date = DateTime.ParseExact(lString, lDateTimeFormatCustom, lInvariantCulture);
                 } catch {
                     throw new Exception("String was not recognized as a valid DateTime: " + lString);
                 }
                 lResult.Directory = false;
-                lResult.Size = Convert.ToInt64(l2.Groups[2].Value);
-                lResult.Name = l2.Groups[3].Value;
-            } else if (l3.Success) {
-                lFileType = l3.Groups[1].Value.ToLower();
+                lResult.Size = Convert.ToInt64(lIisFileMatch.Groups[2].Value);
+                lResult.Name = lIisFileMatch.Groups[3].Value;
+            } else if (lUnixMatch.Success) {
+                lFileType = lUnixMatch.Groups[1].Value.ToLower();
 
                 lResult.Directory = lFileType.StartsWith("d");
-                lResult.Size = Convert.ToInt64(l3.Groups[2].Value);
-                lString = l3.Groups[3].Value;
+                lResult.Size = Convert.ToInt64(lUnixMatch.Groups[2].Value);
+                lString = lUnixMatch.Groups[3].Value;
                 if (lString.Contains(":")) {
                     DateTime lParsedDate;
                     try {
@@ -380,7 +380,7 @@ namespace egFtp {
                         throw new Exception("String was not recognized as a valid DateTime: " + lString);
                     }
                 }
-                lResult.Name = l3.Groups[4].Value;
+                lResult.Name = lUnixMatch.Groups[4].Value;
             } else {
                 throw new Exception("Uknown format of ListDirectoryDetails: " + response);
             }
@@ -436,8 +436,8 @@ namespace egFtp {
             if (recursive) {
                 // Subdirectories are snapshotted before recursing, because AddRange appends to the
                 // same list being walked.
-                List<FtpListItem> lDirictoryItems = lResult.Where(l => l.Directory).ToList();
-                foreach (FtpListItem lDirectoryItem in lDirictoryItems) {
+                List<FtpListItem> lDirectoryItems = lResult.Where(l => l.Directory).ToList();
+                foreach (FtpListItem lDirectoryItem in lDirectoryItems) {
                     string lCurrentDirectoryPath = _fixFtpDirectoryPath(ftpDirectoryPath) + lDirectoryItem.Name;
                     lResult.AddRange(_listDirectoryDetails(lCurrentDirectoryPath, true));
                 }
@@ -600,8 +600,8 @@ namespace egFtp {
             List<FtpListItem> lListDirectoryDetails = _listDirectoryDetails(ftpDirectoryPath, recursive);
             // Listing dates carry no time zone and are compared directly with the UTC cutoff.
             List<FtpListItem> lOldFiles = lListDirectoryDetails.Where(f => f.File && f.Date < lastModifiedUtc).ToList();
-            foreach (var lFiles in lOldFiles) {
-                _deleteFile(lFiles.Path);
+            foreach (var lOldFile in lOldFiles) {
+                _deleteFile(lOldFile.Path);
             }
         }
         #region Classes and methods
